@@ -169,7 +169,7 @@ public class Cena
             C.Taca.transform.position = t < 10f ? Descanso : Vector3.Lerp(Descanso, Erguida, t - 10f);
             for (int i = 0; i < C.Elenco.Count; i++)
             {
-                var fila = i < 4 ? new Vector3(-0.6f + 0.6f * i, 0f, 1.5f) : i == 4 ? new Vector3(-2f, 0f, 1.8f) : new Vector3(4.5f, 0f, 0.5f);
+                var fila = i < 4 ? new Vector3(-0.6f + 0.6f * i, 0f, 1.5f) : i == 4 ? new Vector3(0.1f, 0f, -3f) : new Vector3(4.5f, 0f, 1.5f);
                 C.Elenco[i].transform.position = i == 0 && t >= 8f ? Vector3.Lerp(fila, Capitao, (t - 8f) / 2f) : fila;
             }
         }
