@@ -52,6 +52,13 @@ Cena.Quadros(5f);
 Relatar("p1: a taca no podio");
 Cena.Quadros(7f);
 Relatar("p2: o capitao ergue a taca");
+// Um jogador aperta F9; num terminal o exemplo espera o Enter, para que a config e os json possam ser mudados antes.
+if (!Console.IsInputRedirected)
+{
+    Console.WriteLine("(Enter aperta F9)");
+    Console.ReadLine();
+}
+Motor.Apertar(KeyCode.F9);
 Cena.Quadros(8f);
 Relatar("p3: fogos");
 Cena.Quadros(10f);

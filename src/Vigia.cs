@@ -151,6 +151,7 @@ public class Vigia : MonoBehaviour
 
             Cameras.Ativa = toca;
             if (toca) Cameras.Ligar();
+            if (Input.GetKeyDown(KeyCode.F9)) Recarregar();
 
             // The search is throttled to every 0.25 s, while pedestal, seating and celebration run
             // every frame. Each has its own try, so one failing does not stop the others.
@@ -171,6 +172,36 @@ public class Vigia : MonoBehaviour
             // A cena pode ter ido embora durante o update; recomeca do find.
             cena = null;
         }
+    }
+
+    /// <summary>
+    /// F9: le de novo a config, o adjust.json e o json dos modelos ja carregados, e reaplica os
+    /// ajustes nos materiais e na sonda de cada troca.
+    /// </summary>
+    static void Recarregar()
+    {
+        try
+        {
+            Plugin.CamLigada.ConfigFile.Reload();
+            Ajustes.Ler();
+            if (atual is { Pronto: true })
+                foreach (var m in new[] { atual.Taca, atual.Palco, atual.Pedestal }) m?.LerAjustes();
+            foreach (var x in trocas.Values)
+            {
+                Reaplicar(x.Nossa, x.Modelo);
+                Reaplicar(x.Pedestal, atual?.Pedestal);
+                if (x.Modelo.Tipo == "trophy") Reflexo.Ajustar(x.Nossa, x.Modelo);
+            }
+            Plugin.L.LogInfo("F9: ajustes lidos de novo");
+        }
+        catch (Exception e) { Plugin.L.LogWarning("F9: " + e.Message); }
+    }
+
+    static void Reaplicar(GameObject? go, Modelo3D? m3)
+    {
+        var mr = go != null ? go.GetComponent<MeshRenderer>() : null;
+        if (mr == null || m3 == null) return;
+        foreach (var mat in mr.sharedMaterials) m3.AplicarAjustes(mat);
     }
 
     /// <summary>
