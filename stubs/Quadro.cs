@@ -71,10 +71,11 @@ namespace UnityEngine
             Input.Baixadas.Clear();
         }
 
-        /// <summary>Destroi todos os objetos vivos (uma cena nova); o tempo continua.</summary>
+        /// <summary>Destroi todos os GameObjects, tambem os persistentes, como num jogo aberto de novo;
+        /// os assets (malhas, materiais, texturas, shaders) ficam e o tempo continua.</summary>
         public static void Zerar()
         {
-            foreach (var o in Object.Vivos.ToList()) Object.Destroy(o);
+            foreach (var o in Object.Vivos.OfType<GameObject>().ToList()) Object.Destroy(o);
         }
 
         // Copia da lista: o que nasce durante o quadro so entra no proximo.
