@@ -161,3 +161,62 @@ public class CerimoniaTests : Base
         Perto(new Vector3(1.2f, 0.5f, 2.5f), c.Elenco[3].transform.position);
     }
 }
+
+public class CerimoniaRegrasTests : Base
+{
+    [Fact]
+    public void ACameraSoMexeNasDeJogoComACorrecaoLigadaEATomadaSoMudaOQueTraz()
+    {
+        Pacote(palcoJson: """{"camera":{"minHeight":1.0,"hideNear":0,"shots":[{"name":"podium","hideNear":4}]}}""");
+        var c = Cerimonia(0.5f);
+        Plugin.CamFrente.Value = false;
+        var reflexo = new GameObject("Reflexo").AddComponent<Camera>();
+        reflexo.cameraType = CameraType.Reflection;
+        reflexo.transform.position = new Vector3(0f, 0.3f, -6f);
+        Quadros(1f);
+        var reg = c.Camera.GetComponent<Camera>().UltimoRender;
+        Assert.Equal(1f, reg.Posicao.y, 3);
+        Assert.Contains(c.Elenco[4].GetComponentInChildren<MeshRenderer>(), reg.Pulados);
+        Assert.DoesNotContain(c.Elenco[1].GetComponentInChildren<MeshRenderer>(), reg.Pulados);
+        Assert.Equal(0.3f, reflexo.UltimoRender.Posicao.y, 3);
+        Assert.Empty(reflexo.UltimoRender.Pulados);
+        Plugin.CamLigada.Value = false;
+        Quadros(1f / 30);
+        Assert.Equal(0.3f, c.Camera.GetComponent<Camera>().UltimoRender.Posicao.y, 3);
+    }
+
+    [Fact]
+    public void UmaTrocaQueFalhaNaoERepetidaEATacaDoJogoFica()
+    {
+        Competicao("1234 - Quebrada", ("trophy.json", "{}"), ("trophy.mesh", "T3DM\u0001\0\0\0\u0001\0\0\0"));
+        var c = Cerimonia(3f);
+        Assert.True(c.Taca.GetComponent<MeshRenderer>().enabled);
+        Assert.Single(Log.ToString().Split('\n'), l => l.Contains("cerimonia: taca de 'Quebrada' nao esta pronta (pronto False, falhou True)"));
+    }
+
+    [Fact]
+    public void OPedestalVaiAoLugarFixoQuandoATacaParaForaDaAltura()
+    {
+        Pacote(palco: T3dm(Bloco(10f, 0.3f, 5f)));
+        File.WriteAllText(Path.Combine(Raiz, "competitions", "1234 - Copa", "pedestal.json"), """{"position":[1,0,0.5],"scale":0.5}""");
+        Cerimonia(3f);
+        var pedestal = Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None).FirstOrDefault(r => r.name == "3DTrophy_pedestal");
+        Assert.Null(pedestal);
+        Quadros(2f);
+        pedestal = Componente<MeshRenderer>("3DTrophy_pedestal");
+        Assert.Equal((new Vector3(1f, 0f, 0.5f), 0.5f), (pedestal.transform.localPosition, pedestal.transform.localScale.x));
+    }
+
+    [Fact]
+    public void SemTacaDoJogoOPedestalVaiAoLugarFixoDepoisDe6S()
+    {
+        Pacote();
+        var c = Cerimonia(0f);
+        c.Cutscene.m_cutsceneTrophies.Clear();
+        Object.Destroy(c.Taca);
+        Quadros(5f);
+        Assert.DoesNotContain(Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None), r => r.name == "3DTrophy_pedestal");
+        Quadros(2f);
+        Assert.Equal(Vector3.one, Componente<MeshRenderer>("3DTrophy_pedestal").transform.localScale);
+    }
+}
