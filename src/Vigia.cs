@@ -6,7 +6,7 @@
  * LateUpdate moves people and draws fireworks after animation. All swap state is static and keyed
  * by instance ID, so Limpar must run when playback stops to re-enable the originals and reset
  * every timer and weight. Replaced packages wait in a queue and are unloaded only after playback
- * plus a grace period.
+ * plus a grace period. F9 re-reads the settings and the models' json and re-applies them.
  */
 using System;
 using System.Collections.Generic;

@@ -73,8 +73,7 @@ namespace BepInEx.Configuration
         public ConfigFile(string caminho, bool saveOnInit)
         {
             ConfigFilePath = caminho;
-            LerArquivo();
-            if (saveOnInit && File.Exists(caminho)) Save();
+            LerArquivo();   // saveOnInit: o stand-in so escreve no Bind e ao mudar um valor
         }
 
         private void LerArquivo()

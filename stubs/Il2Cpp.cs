@@ -98,6 +98,5 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => itens.Count;
         public T this[int i] { get => itens[i]; set => itens[i] = value; }
         public void Add(T item) => itens.Add(item);
-        public void Clear() => itens.Clear();
     }
 }

@@ -87,7 +87,6 @@ namespace UnityEngine
         // Unity: gira z graus em Z, depois x em X, depois y em Y.
         public static Quaternion Euler(Vector3 e) =>
             AngleAxis(e.y, Vector3.up) * AngleAxis(e.x, Vector3.right) * AngleAxis(e.z, Vector3.forward);
-        public static Quaternion Euler(float x, float y, float z) => Euler(new Vector3(x, y, z));
         public static Quaternion LookRotation(Vector3 frente, Vector3 cima)
         {
             var f = frente.normalized;

@@ -141,7 +141,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => pai; set => SetParent(value, true); }
+        public Transform parent => pai;
         public int childCount => Filhos.Count;
         public Transform GetChild(int i) => Filhos[i];
 

@@ -37,7 +37,6 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public bool isReadable { get; private set; } = true;
-        public bool Dinamica { get; private set; }
         public int vertexCount => v.Length;
 
         // Como no motor, trocar os vertices recalcula os limites.
@@ -56,7 +55,6 @@ namespace UnityEngine
             set { while (subs.Count < value) subs.Add(Array.Empty<int>()); if (subs.Count > value) subs.RemoveRange(value, subs.Count - value); }
         }
         public void SetTriangles(Il2CppStructArray<int> t, int sub) => subs[sub] = ((int[])t).ToArray();
-        public int[] Triangulos(int sub) => subs[sub];
 
         public void RecalculateBounds()
         {
@@ -71,7 +69,7 @@ namespace UnityEngine
         }
         public void RecalculateTangents() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
-        public void MarkDynamic() => Dinamica = true;
+        public void MarkDynamic() { }
         /// <summary>Vertices com cor de alfa maior que zero (para o relatorio).</summary>
         public int VisiveisPorCor => cores.Count(c => c.a > 0f);
         public bool TemCores => cores.Length > 0;

@@ -212,7 +212,6 @@ public class CerimoniaRegrasTests : Base
     {
         Pacote();
         var c = Cerimonia(0f);
-        c.Cutscene.m_cutsceneTrophies.Clear();
         Object.Destroy(c.Taca);
         Quadros(5f);
         Assert.DoesNotContain(Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None), r => r.name == "3DTrophy_pedestal");
