@@ -56,16 +56,18 @@ namespace UnityEngine
         }
         public void SetTriangles(Il2CppStructArray<int> t, int sub) => subs[sub] = ((int[])t).ToArray();
 
-        public void RecalculateBounds()
+        public void RecalculateBounds() => bounds = v.Length == 0 ? new Bounds() : Envolver(v);
+
+        /// <summary>A menor caixa alinhada aos eixos que contem os pontos.</summary>
+        internal static Bounds Envolver(IEnumerable<Vector3> pontos)
         {
-            if (v.Length == 0) { bounds = new Bounds(); return; }
-            Vector3 a = v[0], b = v[0];
-            foreach (var p in v)
+            Vector3 a = new(float.MaxValue, float.MaxValue, float.MaxValue), b = -a;
+            foreach (var p in pontos)
             {
                 a = new Vector3(Math.Min(a.x, p.x), Math.Min(a.y, p.y), Math.Min(a.z, p.z));
                 b = new Vector3(Math.Max(b.x, p.x), Math.Max(b.y, p.y), Math.Max(b.z, p.z));
             }
-            bounds = new Bounds((a + b) * 0.5f, b - a);
+            return new Bounds((a + b) * 0.5f, b - a);
         }
         public void RecalculateTangents() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
@@ -100,15 +102,8 @@ namespace UnityEngine
             get
             {
                 var l = localBounds;
-                Vector3 a = new(float.MaxValue, float.MaxValue, float.MaxValue), b = -a;
-                for (int i = 0; i < 8; i++)
-                {
-                    var c = l.center + Vector3.Scale(new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1), l.extents);
-                    var p = transform.TransformPoint(c);
-                    a = new Vector3(Math.Min(a.x, p.x), Math.Min(a.y, p.y), Math.Min(a.z, p.z));
-                    b = new Vector3(Math.Max(b.x, p.x), Math.Max(b.y, p.y), Math.Max(b.z, p.z));
-                }
-                return new Bounds((a + b) * 0.5f, b - a);
+                return Mesh.Envolver(Enumerable.Range(0, 8).Select(i => transform.TransformPoint(
+                    l.center + Vector3.Scale(new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1), l.extents))));
             }
         }
     }
