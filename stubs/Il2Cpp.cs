@@ -59,14 +59,12 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
-        public Il2CppReferenceArray(long n) : base(new T[n]) { }
         public Il2CppReferenceArray(T[] a) : base(a) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] a) => a == null ? null : new Il2CppReferenceArray<T>(a);
     }
 
     public class Il2CppStringArray : Il2CppArrayBase<string>
     {
-        public Il2CppStringArray(long n) : base(new string[n]) { }
         public Il2CppStringArray(string[] a) : base(a) { }
         public static implicit operator Il2CppStringArray(string[] a) => a == null ? null : new Il2CppStringArray(a);
     }

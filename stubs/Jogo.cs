@@ -12,11 +12,8 @@ namespace FM.Graphics.Props
 {
     public class BallManager
     {
-        /// <summary>A competicao cujos assets foram carregados por ultimo.</summary>
-        public int CompeticaoCarregada { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void LoadBallAssets(int competitionId) => CompeticaoCarregada = competitionId;
+        public void LoadBallAssets(int competitionId) { }
     }
 }
 

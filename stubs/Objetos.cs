@@ -58,7 +58,6 @@ namespace UnityEngine
         public Transform transform { get; }
 
         public GameObject(string nome) { name = nome; transform = new Transform(); Prender(transform); }
-        public GameObject() : this("New Game Object") { }
 
         public bool activeSelf => ativo;
         public bool activeInHierarchy => ativo && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);

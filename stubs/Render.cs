@@ -239,9 +239,8 @@ namespace UnityEngine
 
     public class Cubemap : Texture
     {
-        private readonly Color[][] faces = new Color[6][];
         public Cubemap(int lado, TextureFormat f, bool mipChain) { width = height = lado; mipmapCount = mipChain ? Mips(lado, lado) : 1; }
-        public void SetPixels(Il2CppStructArray<Color> px, CubemapFace face, int mip) { if (mip == 0) faces[(int)face] = ((Color[])px).ToArray(); }
+        public void SetPixels(Il2CppStructArray<Color> px, CubemapFace face, int mip) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
     }
 

@@ -25,7 +25,7 @@ public abstract class Base
 {
     /// <summary>A pasta do plugin: a do Trophy3D.dll, como no jogo.</summary>
     protected static readonly string Raiz = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
-    protected static readonly string Configs = Path.Combine(Path.GetTempPath(), "trophy3d-testes");
+    protected static readonly string Configs = Path.Combine(Raiz, "configs");
     protected readonly StringWriter Log = new();
 
     protected Base()

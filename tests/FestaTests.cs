@@ -50,12 +50,13 @@ public class FestaTests : Base
     }
 
     [Fact]
-    public void OPalcoDesligaAsCoresDoClube()
+    public void OPalcoDesligaAsCoresDoClubeEOsFogos()
     {
-        Pacote(palcoJson: """{"party":{"clubColours":false}}""");
-        var c = Cerimonia(2f);
+        Pacote(palcoJson: """{"party":{"clubColours":false,"fireworks":false}}""");
+        var c = Cerimonia(20f);
         Assert.Equal(ParticleSystemGradientMode.Color, c.Confete.main.startColor.mode);
         Assert.Equal(new Vector4(4f, 2f, 0.5f, 1f).ToString(), c.Fogo.GetVector4("MainColor").ToString());
+        Assert.DoesNotContain(Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None), f => f.name == "FMObretix_fireworks");
     }
 
     [Fact]
@@ -69,13 +70,5 @@ public class FestaTests : Base
         Quadros(2f);
         var malha = Componente<MeshFilter>("FMObretix_fireworks").sharedMesh;
         Assert.Contains((Color[])malha.colors, k => k.a > 0f);
-    }
-
-    [Fact]
-    public void OPalcoDesligaOsFogos()
-    {
-        Pacote(palcoJson: """{"party":{"fireworks":false}}""");
-        Cerimonia(20f);
-        Assert.DoesNotContain(Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None), f => f.name == "FMObretix_fireworks");
     }
 }

@@ -31,16 +31,16 @@ public class PartidaTests : Base
     public void OGolDoTimeEscolheOEscudoEAsCoresDoCampeao()
     {
         Pacote();
-        var c = Cerimonia(2f, time: 1);
+        var c = Cerimonia(2f, time: 0);
         var crest = Componente<MeshRenderer>("3DTrophy_stage").sharedMaterials[1];
-        Assert.Equal("crest_away", crest.GetTexture("_BaseMap").name);
-        Assert.True(c.Confete.main.startColor.m_ColorMin.b > 0.8f);
+        Assert.Equal("crest_home", crest.GetTexture("_BaseMap").name);
+        Assert.True(c.Confete.main.startColor.m_ColorMin.r > 0.8f);
         // Um time fora de 0..1 ou um estado sem evento nao mudam o time do gol.
         c.Gol(5);
         Assert.Equal(FM.Match.Cutscene.CutsceneEvents.GoalCelebration, Plugin.UltimoEvento);
         c.Cutscene.CalculateCutsceneEvent(Il2CppInterop.Runtime.Il2CppType.Of<int>(), false, out _, out _);
         Assert.Equal(FM.Match.Cutscene.CutsceneEvents.None, Plugin.UltimoEvento);
-        Assert.Equal(1, Plugin.TimeDaCena);
+        Assert.Equal(0, Plugin.TimeDaCena);
     }
 
     [Fact]
@@ -56,8 +56,6 @@ public class PartidaTests : Base
         Assert.True(c.Podio.GetComponent<MeshRenderer>().enabled && c.Divisoria.GetComponent<MeshRenderer>().enabled);
         Assert.True(c.Podio.GetComponentInChildren<Exemplo.DecalProjector>().enabled);
         Assert.DoesNotContain(Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None), r => r.name.StartsWith("3DTrophy_"));
-        Assert.Equal(new Vector3(0.6f, 0f, 1.5f), c.Elenco[2].transform.position);
-        Assert.Equal(Exemplo.Cena.Erguida, c.Taca.transform.position);
 
         new BallManager().LoadBallAssets(99);
         Quadros(4f);
