@@ -143,16 +143,25 @@ public class Cena
         return go;
     }
 
+    /// <summary>Os triangulos das seis faces de uma caixa de Cantos.</summary>
+    public static readonly int[] Faces = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+
+    /// <summary>Os 8 cantos de uma caixa de tamanho t com o centro da base em b.</summary>
+    public static Vector3[] Cantos(Vector3 t, Vector3 b = default)
+    {
+        var v = new Vector3[8];
+        for (int i = 0; i < 8; i++)
+            v[i] = b + new Vector3(((i & 1) - 0.5f) * t.x, (i >> 1 & 1) * t.y, ((i >> 2 & 1) - 0.5f) * t.z);
+        return v;
+    }
+
     /// <summary>Uma caixa com a base no pivo.</summary>
     private static GameObject Caixa(string nome, GameObject pai, Vector3 t, Material mat)
     {
         var go = Filho(nome, pai);
-        var v = new Vector3[8];
-        for (int i = 0; i < 8; i++)
-            v[i] = new Vector3(((i & 1) - 0.5f) * t.x, (i >> 1 & 1) * t.y, ((i >> 2 & 1) - 0.5f) * t.z);
         var m = new Mesh { name = nome + "_mesh" };
-        m.vertices = v;
-        m.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+        m.vertices = Cantos(t);
+        m.triangles = Faces;
         go.AddComponent<MeshFilter>().sharedMesh = m;
         go.AddComponent<MeshRenderer>().sharedMaterial = mat;
         return go;

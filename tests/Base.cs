@@ -71,14 +71,9 @@ public abstract class Base
     /// <summary>Um bloco de caixa com a base em y0 e as normais para fora.</summary>
     protected static (int mat, Vector3[] v, Vector3[] n, int[] t) Bloco(float lx, float ly, float lz, float y0 = 0f, float x0 = 0f, float z0 = 0f, int mat = 0)
     {
-        var v = new Vector3[8];
-        var n = new Vector3[8];
-        for (int i = 0; i < 8; i++)
-        {
-            v[i] = new Vector3(x0 + ((i & 1) - 0.5f) * lx, y0 + (i >> 1 & 1) * ly, z0 + ((i >> 2 & 1) - 0.5f) * lz);
-            n[i] = (v[i] - new Vector3(x0, y0 + ly / 2, z0)).normalized;
-        }
-        return (mat, v, n, new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 });
+        var v = Exemplo.Cena.Cantos(new Vector3(lx, ly, lz), new Vector3(x0, y0, z0));
+        var n = v.Select(p => (p - new Vector3(x0, y0 + ly / 2, z0)).normalized).ToArray();
+        return (mat, v, n, Exemplo.Cena.Faces);
     }
 
     protected static byte[] Caixa(float lx, float ly, float lz, float y0 = 0f) => T3dm(Bloco(lx, ly, lz, y0));
