@@ -98,8 +98,7 @@ namespace BepInEx.Configuration
             {
                 e = new ConfigEntry<T> { ConfigFile = this, Section = secao, Key = chave, Description = descricao };
                 e.Ler(Convert.ToString(padrao, CultureInfo.InvariantCulture));
-                if (lidos.TryGetValue((secao, chave), out var texto))
-                    try { e.Ler(texto); } catch (FormatException) { }
+                DoArquivo(e);
                 entradas.Add(e);
             }
             Save();
@@ -110,9 +109,14 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             LerArquivo();
-            foreach (var e in entradas)
-                if (lidos.TryGetValue((e.Section, e.Key), out var texto))
-                    try { e.Ler(texto); } catch (FormatException) { }
+            foreach (var e in entradas) DoArquivo(e);
+        }
+
+        // O valor do arquivo, quando ha um valido; senao a entrada fica como esta.
+        private void DoArquivo(ConfigEntryBase e)
+        {
+            if (lidos.TryGetValue((e.Section, e.Key), out var texto))
+                try { e.Ler(texto); } catch (FormatException) { }
         }
 
         public void Save()

@@ -63,7 +63,7 @@ namespace UnityEngine
                 RenderPipelineManager.Comecar(ctx, cam);
                 var reg = new RegistroRender { Quadro = Time.frameCount, Posicao = cam.transform.position, Rotacao = cam.transform.rotation };
                 foreach (var r in Ativos<Renderer>())
-                    if (r.enabled && r.gameObject.activeInHierarchy)
+                    if (r.enabled)
                         (r.forceRenderingOff ? reg.Pulados : reg.Desenhados).Add(r);
                 cam.UltimoRender = reg;
                 RenderPipelineManager.Terminar(ctx, cam);
