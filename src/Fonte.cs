@@ -32,8 +32,10 @@ namespace Trophy3D
         public void Abrir()
         {
             if (!Zip) return;
-            // Only the first Abrir opens the archive; every Abrir needs a matching Fechar.
-            if (usos++ == 0) aberto = ZipFile.OpenRead(Caminho);
+            // Only the first Abrir opens the archive; every Abrir needs a matching Fechar. A failed
+            // open is not counted, so the next Abrir tries again.
+            if (usos == 0) aberto = ZipFile.OpenRead(Caminho);
+            usos++;
         }
 
         public void Fechar()

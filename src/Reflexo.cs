@@ -3,8 +3,8 @@
  * ReflectionProbe in Custom mode whose baked texture is a cubemap painted in code. Por builds the
  * probe and makes the trophy's renderer sample it. The public Ajustar re-applies the switch,
  * intensity and cubemap, and falls back to Por when no probe exists yet. When the renderer already
- * uses the shader checked by ShaderTaca.EhNosso, no probe is used. The cubemap is one static
- * shared by every trophy, and it is rebuilt only when the requested flip changes.
+ * uses the shader checked by ShaderTaca.EhNosso, no probe is used. There is one static cubemap per
+ * flip setting, painted once and shared by every trophy that asks for that flip.
  */
 using System;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -23,11 +23,10 @@ namespace Trophy3D
         /// reused for all six faces.
         /// </summary>
         private const int Lado = 128;
-        private static Cubemap estudio;
         /// <summary>
-        /// The flip setting the cached cube was painted with; a different request forces a repaint.
+        /// The cached cubes, unflipped and flipped; each is kept, since probes may still show it.
         /// </summary>
-        private static bool estudioInvertido;
+        private static Cubemap estudio, estudioVirado;
 
         public static void Por(GameObject taca, Modelo3D m3)
         {
@@ -126,11 +125,12 @@ namespace Trophy3D
             }
         }
 
-        // O cubemap do estúdio, gerado uma vez e cacheado enquanto a inversão não mudar.
+        // O cubemap do estúdio, gerado uma vez por inversão e cacheado.
         private static Cubemap Estudio(bool virar)
         {
             // Cache hit: the same cube serves every trophy that asks for the same flip.
-            if (estudio != null && estudioInvertido == virar) return estudio;
+            Cubemap feito = virar ? estudioVirado : estudio;
+            if (feito != null) return feito;
 
             // A half-float format keeps values above 1 (bands, top and lamps reach several units),
             // and mipmaps are enabled.
@@ -160,10 +160,8 @@ namespace Trophy3D
             // refers to it.
             cubo.hideFlags = HideFlags.DontUnloadUnusedAsset;
 
-            // The old cube is destroyed only after its replacement is complete.
-            if (estudio != null) Object.Destroy(estudio);
-            estudio = cubo;
-            estudioInvertido = virar;
+            if (virar) estudioVirado = cubo;
+            else estudio = cubo;
             return cubo;
         }
 

@@ -399,6 +399,8 @@ public class Vigia : MonoBehaviour
     {
         var m3 = atual!.Taca!;
         var troca = new Troca { Original = taca, Modelo = m3, Lod = taca.GetComponent<LODGroup>() };
+        // Guardada antes de mexer no original: se a troca falhar no meio, o Limpar devolve tudo.
+        trocas[id] = troca;
 
         // O primeiro renderer com material serve de modelo.
         Renderer? modelo = null;
@@ -417,7 +419,6 @@ public class Vigia : MonoBehaviour
         troca.Nossa = Criar("3DTrophy_trophy", taca.transform, m3, m3.Malha!, m3.Materiais3D(modeloTaca), modelo, taca.layer);
         Reflexo.Por(troca.Nossa, m3);
         Pessoas.Taca = taca.transform;
-        trocas[id] = troca;
     }
 
     const string PodioFM = "GenericPodium01";
@@ -441,6 +442,8 @@ public class Vigia : MonoBehaviour
     {
         var m3 = atual!.Palco!;
         var troca = new Troca { Original = podio, Modelo = m3 };
+        // Guardada antes de mexer no original: se a troca falhar no meio, o Limpar devolve tudo.
+        trocas[id] = troca;
         var mrOrig = podio.GetComponent<MeshRenderer>();
         Material? origMat = mrOrig != null ? mrOrig.sharedMaterial : null;
 
@@ -512,7 +515,6 @@ public class Vigia : MonoBehaviour
         }
         pedestalPosto = false;
         palcoEm = Time.unscaledTime;
-        trocas[id] = troca;
     }
 
     internal static void Textura(Material m, Texture t)

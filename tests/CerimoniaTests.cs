@@ -195,6 +195,22 @@ public class CerimoniaRegrasTests : Base
     }
 
     [Fact]
+    public void DuasTacasComReflexosVirarDiferentesGuardamCadaUmOSeuCubo()
+    {
+        Pacote();
+        Pacote(99, tacaJson: TacaJson.Replace("\"intensity\":0.8", "\"flipY\":true"));
+        var c = Cerimonia(1f);
+        new FM.Graphics.Props.BallManager().LoadBallAssets(99);
+        var outra = new GameObject("NationalCup_02");
+        outra.AddComponent<MeshRenderer>().sharedMaterial = c.Taca.GetComponent<MeshRenderer>().sharedMaterial;
+        c.Cutscene.m_cutsceneTrophies.Add((outra, 0));
+        Quadros(1f);
+        var sondas = Object.FindObjectsByType<ReflectionProbe>(FindObjectsSortMode.None);
+        Assert.Equal(2, sondas.Length);
+        Assert.All(sondas, s => Assert.True(s.customBakedTexture != null));
+    }
+
+    [Fact]
     public void OPedestalVaiAoLugarFixoQuandoATacaParaForaDaAltura()
     {
         Pacote(palco: T3dm(Bloco(10f, 0.3f, 5f)));
