@@ -88,9 +88,9 @@ internal static class Cameras
     static void LerNome(Camera cam)
     {
         if (quadroNome == Time.frameCount) return;
-        int byte_ = cam.GetInstanceID();
-        if (!cerebros.TryGetValue(byte_, out var brain))
-            cerebros[byte_] = brain = cam.GetComponent<CinemachineBrain>();
+        int id = cam.GetInstanceID();
+        if (!cerebros.TryGetValue(id, out var brain))
+            cerebros[id] = brain = cam.GetComponent<CinemachineBrain>();
         if (brain == null) return;
         quadroNome = Time.frameCount;
         Ultima = cam;
@@ -129,12 +129,12 @@ internal static class Cameras
             // fields keep the earlier value. Example: Nome "CM_Podium_Wide", fragment "podium"
             // with altura 1.5 and the rest null gives folga 1.5 and leaves perto and frente
             // unchanged.
-            foreach (var (trecho, altura, pertoTomada, lenteTomada) in cena.Tomadas)
+            foreach (var (trecho, altura, pertoTomada, frenteTomada) in cena.Tomadas)
             {
                 if (!Nome.Contains(trecho, StringComparison.OrdinalIgnoreCase)) continue;
                 folga = altura ?? folga;
                 perto = pertoTomada ?? perto;
-                frente = lenteTomada ?? frente;
+                frente = frenteTomada ?? frente;
                 break;
             }
 
@@ -189,9 +189,9 @@ internal static class Cameras
                     // Skips bodies whose offset has a dot product below -0.3 with forward; bodies
                     // beside or slightly behind the camera within range are still hidden.
                     if (Vector3.Dot(ate, forward) < -0.3f) continue;
-                    int byte_ = corpo.GetInstanceID();
-                    if (!partes.TryGetValue(byte_, out var rs))
-                        partes[byte_] = rs = (Renderer[])corpo.GetComponentsInChildren<Renderer>();
+                    int id = corpo.GetInstanceID();
+                    if (!partes.TryGetValue(id, out var rs))
+                        partes[id] = rs = (Renderer[])corpo.GetComponentsInChildren<Renderer>();
                     foreach (var r in rs) if (r != null && !r.forceRenderingOff)
                     {
                         r.forceRenderingOff = true;
@@ -226,12 +226,12 @@ internal static class Cameras
                             var ate = p + Vector3.up * h - pos;
                             float no = Vector3.Dot(ate, eixo);
                             if (no < 0.3f || no > corte) continue;
-                            if ((ate - eixo * no).sqrMagnitude < 0.16000001f) entra = true;
+                            if ((ate - eixo * no).sqrMagnitude < 0.4f * 0.4f) entra = true;
                         }
                         if (!entra) continue;
-                        int byte_ = corpo.GetInstanceID();
-                        if (!partes.TryGetValue(byte_, out var rs))
-                            partes[byte_] = rs = (Renderer[])corpo.GetComponentsInChildren<Renderer>();
+                        int id = corpo.GetInstanceID();
+                        if (!partes.TryGetValue(id, out var rs))
+                            partes[id] = rs = (Renderer[])corpo.GetComponentsInChildren<Renderer>();
                         foreach (var r in rs) if (r != null && !r.forceRenderingOff)
                         {
                             r.forceRenderingOff = true;

@@ -307,7 +307,7 @@ internal static class Pessoas
 		Vector3 taca = Taca.position;
 		// About 0.8 units squared: the player must be within 0.8 in plan and more than 0.9 below
 		// the trophy, measured from the unshifted base.
-		float melhor = 0.64000005f;
+		float melhor = 0.8f * 0.8f;
 		Pessoa achado = null;
 		foreach (var p in lista.Values)
 		{
