@@ -87,21 +87,21 @@ internal static class Festa
     {
         try
         {
-            var task = StadiumRecolouring.s_instance;
-            if (task == null) return;
+            var rc = StadiumRecolouring.s_instance;
+            if (rc == null) return;
             // O jogo decide qual linha e cada lado.
-            if (task.m_teams == null || task.m_teams.Length == 0) return;
+            if (rc.m_teams == null || rc.m_teams.Length == 0) return;
             // Time do evento. GetTeamIndex pode falhar fora da partida.
             int i = Plugin.TimeDaCena;
             try
             {
                 // TimeDaCena 1 asks for the away team; any other value asks for the home team.
-                i = task.GetTeamIndex(
+                i = rc.GetTeamIndex(
                     Plugin.TimeDaCena == 1 ? StadiumRecolouring.TeamType.Away : StadiumRecolouring.TeamType.Home);
             }
             catch { }
-            if (i < 0 || i >= task.m_teams.Length) i = Mathf.Clamp(Plugin.TimeDaCena, 0, task.m_teams.Length - 1);
-            var td = task.m_teams[i];
+            if (i < 0 || i >= rc.m_teams.Length) i = Mathf.Clamp(Plugin.TimeDaCena, 0, rc.m_teams.Length - 1);
+            var td = rc.m_teams[i];
             Usar(td.BackgroundColour, td.ForegroundColour, $"time {i} da partida");
         }
         catch (Exception ex)
@@ -214,10 +214,10 @@ internal static class Festa
                 if (!combina) continue; // Fora do filtro: fica como esta.
                 // Alternates on the count of painted systems, so successive systems lead with
                 // different colours; the first one (count 0) gets Cor1 as its minimum.
-                bool deuro = (particulas.Count & 1) == 1;
+                bool invertido = (particulas.Count & 1) == 1;
                 float a = startColor.mode == ParticleSystemGradientMode.TwoColors
                     ? startColor.m_ColorMax.a : startColor.color.a;
-                Color c1 = Clara(deuro ? Cor2 : Cor1), c2 = Clara(deuro ? Cor1 : Cor2);
+                Color c1 = Clara(invertido ? Cor2 : Cor1), c2 = Clara(invertido ? Cor1 : Cor2);
                 // Keeps the original alpha; a zero or negative alpha becomes fully opaque.
                 c1.a = c2.a = a <= 0f ? 1f : a;
                 var nova = new PSMinMaxGradient(c1);
@@ -237,7 +237,6 @@ internal static class Festa
             string caminho = Caminho(vfx.transform);
             bool combina = re.IsMatch(caminho)
                 || re.IsMatch(vfx.visualEffectAsset != null ? vfx.visualEffectAsset.name : "");
-            var mudadas = new List<string>();
             try
             {
                 // The exposed property names come from the asset, but the values are set on this
@@ -248,7 +247,6 @@ internal static class Festa
                 for (int i = 0; i < props.Count; i++)
                 {
                     string nome = props[i].name;
-                    mudadas.Add(nome);
                     if (!combina) continue;
                     // Only names containing "col" are painted, taking Cor1 and Cor2 in turn among
                     // the matching properties.
@@ -298,8 +296,8 @@ internal static class Festa
         particulas.Clear(); vetores.Clear(); gradientes.Clear(); vistos.Clear();
         // Resetting proxBusca to 0 makes the next Atualizar search at once.
         TemCores = false; proxBusca = 0f;
-        Cor1 = Festa.Cor1 = new Color(1f, 0.82f, 0.3f);
-        Cor2 = Festa.Cor2 = Color.white;
+        Cor1 = new Color(1f, 0.82f, 0.3f);
+        Cor2 = Color.white;
         Fogos.Limpar();
     }
 
