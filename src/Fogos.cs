@@ -109,34 +109,34 @@ namespace Trophy3D
             // have changed.
             if (!go.activeSelf) { Camada(); go.SetActive(true); }
             Transform ct = cam.transform;
-            Vector3 ang = ct.forward; ang.y = 0f;
+            Vector3 frente = ct.forward; frente.y = 0f;
             // When the camera looks almost straight up or down, its flattened forward is near
             // zero, so world forward is used instead.
-            if (ang.sqrMagnitude < 0.01f) ang = Vector3.forward;
-            ang.Normalize();
+            if (frente.sqrMagnitude < 0.01f) frente = Vector3.forward;
+            frente.Normalize();
             // Example: a 60° view gives 0.67, clamped to 0.8; a 20° zoom gives 2; anything below
             // about 13° caps at 3. The floor of 5 keeps a tiny field of view from dividing toward
             // infinity.
             float fator = Mathf.Clamp(40f / Mathf.Max(5f, cam.fieldOfView), 0.8f, 3f); // campo largo → mais longe e mais alto
             // Spreads rockets up to 26° left or right of the view direction.
-            Vector3 lado = Quaternion.AngleAxis(R(-26f, 26f), Vector3.up) * ang;
-            Vector3 para = ct.position + lado * (R(55f, 85f) * fator);
+            Vector3 lado = Quaternion.AngleAxis(R(-26f, 26f), Vector3.up) * frente;
+            Vector3 alvo = ct.position + lado * (R(55f, 85f) * fator);
             // Ground height comes first from the stage, then from 1.5 m below the trophy, then
             // from 2 m below the camera.
             float chao = Pessoas.PalcoAtual != null ? Pessoas.PalcoAtual.position.y
                        : (Pessoas.Taca != null ? Pessoas.Taca.position.y - 1.5f : ct.position.y - 2f);
             // Burst height is 24 to 40 m above ground, scaled by at most 1.6 so that zoomed views
             // do not push bursts out of frame.
-            Vector3 de = new Vector3(para.x, chao + R(24f, 40f) * Mathf.Min(fator, 1.6f), para.z);
-            Vector3 corpo = new Vector3(de.x + R(-2f, 2f), chao + 2f, de.z + R(-2f, 2f));
+            Vector3 estouro = new Vector3(alvo.x, chao + R(24f, 40f) * Mathf.Min(fator, 1.6f), alvo.z);
+            Vector3 saida = new Vector3(estouro.x + R(-2f, 2f), chao + 2f, estouro.z + R(-2f, 2f));
             // r < 0.45 or r ≥ 0.8 gives a first-colour burst (65%), the middle band gives the
             // second colour (35%), and r ≥ 0.8 (20%) also alternates with the second colour.
             double r = rnd.NextDouble();
             // Só tons CHEIOS, vivos (Viva()): sem isto, cores escuras davam uma nódoa preta no céu.
-            Color deCor = Viva((r < 0.45 || r >= 0.8) ? Festa.Cor1 : Festa.Cor2);
-            Color doCor = Viva(Festa.Cor2);
-            foguetes.Add(new Foguete { De = corpo, Para = de, Inicio = relogio + atraso,
-                                       Dur = R(0.9f, 1.2f), A = deCor, B = doCor, Duas = r >= 0.8 });
+            Color corA = Viva((r < 0.45 || r >= 0.8) ? Festa.Cor1 : Festa.Cor2);
+            Color corB = Viva(Festa.Cor2);
+            foguetes.Add(new Foguete { De = saida, Para = estouro, Inicio = relogio + atraso,
+                                       Dur = R(0.9f, 1.2f), A = corA, B = corB, Duas = r >= 0.8 });
         }
 
         // Uma cor "cheia de luz": preto/cinza-escuro nem entra — substitui-se por âmbar-ouro, que
@@ -274,9 +274,9 @@ namespace Trophy3D
         {
             // The quad stretches along the motion: with w = 0.2 and speed 15, its length is
             // max(0.3, 1.05) = 1.05 behind the head.
-            float larg = v.magnitude;
-            Vector3 d = larg > 0.01f ? v / larg : Vector3.up;
-            float comp = Mathf.Max(w * 1.5f, larg * 0.07f);
+            float rapidez = v.magnitude;
+            Vector3 d = rapidez > 0.01f ? v / rapidez : Vector3.up;
+            float comp = Mathf.Max(w * 1.5f, rapidez * 0.07f);
             Vector3 para = p - cp;
             // The cross product of motion and view direction gives a side vector perpendicular to
             // both, so the strip faces the camera. It degenerates when a spark moves straight
