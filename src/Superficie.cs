@@ -103,30 +103,30 @@ namespace Trophy3D
         private void FazerRampa(float rampa)
         {
             r = new float[h.Length];
-            float extra = Chao;
+            float maisAlto = Chao;
             for (int i = 0; i < h.Length; i++)
             {
                 // Starts from the height grid with empty points and anything below the floor set
-                // to Chao; extra ends as the highest point.
+                // to Chao; maisAlto ends as the highest point.
                 r[i] = float.IsNaN(h[i]) ? Chao : Math.Max(h[i], Chao);
-                extra = Math.Max(extra, r[i]);
+                maisAlto = Math.Max(maisAlto, r[i]);
             }
             // Cells needed to descend from the highest point to the floor at rampa metres per
             // metre: a 1.2 m top with rampa 0.6 gives 1.2 / 0.6 / 0.25 = 8.
-            int pass = (int)Math.Ceiling((double)((extra - Chao) / rampa / Passo));
-            if (pass <= 0) return;                                  // chão raso: nada a fazer
+            int raio = (int)Math.Ceiling((maisAlto - Chao) / rampa / Passo);
+            if (raio <= 0) return;                                  // chão raso: nada a fazer
             // Beyond MaxRaio the slope is steepened so the top still reaches the floor: a 6 m top
             // with rampa 0.6 needs 40 cells, is clamped to 16, and rampa becomes 6 / 4 = 1.5.
-            if (pass > MaxRaio) { pass = MaxRaio; rampa = (extra - Chao) / (pass * Passo); }
+            if (raio > MaxRaio) { raio = MaxRaio; rampa = (maisAlto - Chao) / (raio * Passo); }
 
             // kernel cónico em discos: k * (dx²+dz²)^0,5 (passos de 25 cm)
-            var kern = new float[(2 * pass + 1) * (2 * pass + 1)];
+            var kern = new float[(2 * raio + 1) * (2 * raio + 1)];
             // Each entry is the drop at the Euclidean distance from the centre, so a stamp is a
-            // cone, not a pyramid. Corner entries farther than pass cells fall below the floor and
+            // cone, not a pyramid. Corner entries farther than raio cells fall below the floor and
             // change nothing, because r never drops below Chao.
-            for (int dz = -pass; dz <= pass; dz++)
-                for (int dx = -pass; dx <= pass; dx++)
-                    kern[(dz + pass) * (2 * pass + 1) + (dx + pass)] =
+            for (int dz = -raio; dz <= raio; dz++)
+                for (int dx = -raio; dx <= raio; dx++)
+                    kern[(dz + raio) * (2 * raio + 1) + (dx + raio)] =
                         rampa * Passo * (float)Math.Sqrt(dx * dx + dz * dz);
 
             // 1.º: as células vazias junto a uma superfície recebem a maior altura vizinha;
@@ -150,18 +150,18 @@ namespace Trophy3D
             for (int i = 0; i < r.Length; i++) r[i] = preencher[i];
 
             // Every point raised by at least 2 cm stamps its cone onto r, keeping the maximum; the
-            // work grows with the cell count times (2 * pass + 1) squared.
+            // work grows with the cell count times (2 * raio + 1) squared.
             for (int z = 0; z < nz; z++)
                 for (int x = 0; x < nx; x++)
                 {
-                    float baixo = preencher[z * nx + x];
-                    if (baixo - Chao < 0.02f) continue;
-                    for (int az = Math.Max(0, z - pass); az <= Math.Min(nz - 1, z + pass); az++)
-                        for (int ax = Math.Max(0, x - pass); ax <= Math.Min(nx - 1, x + pass); ax++)
+                    float altura = preencher[z * nx + x];
+                    if (altura - Chao < 0.02f) continue;
+                    for (int az = Math.Max(0, z - raio); az <= Math.Min(nz - 1, z + raio); az++)
+                        for (int ax = Math.Max(0, x - raio); ax <= Math.Min(nx - 1, x + raio); ax++)
                         {
                             // For example, a 1 m point stamps 1 - 0.6 * 0.25 * 2 = 0.7 two cells
                             // away when rampa is 0.6.
-                            float sobe = baixo - kern[(az - z + pass) * (2 * pass + 1) + (ax - x + pass)];
+                            float sobe = altura - kern[(az - z + raio) * (2 * raio + 1) + (ax - x + raio)];
                             int i0 = az * nx + ax;
                             if (sobe > r[i0]) r[i0] = sobe;
                         }
@@ -241,7 +241,7 @@ namespace Trophy3D
                 // narrower side is under 0.8 m. With minTamanho 1.5, a 1.0 by 3.0 m zone stays and
                 // a 0.5 by 3.0 m zone goes. Cleared points are already visited and read as floor
                 // for zones reached later in the scan.
-                if (bordaSuave && (((w < minTamanho && l < minTamanho)) || Math.Min(w, l) < 0.8f))
+                if (bordaSuave && ((w < minTamanho && l < minTamanho) || Math.Min(w, l) < 0.8f))
                     foreach (var i in celulas) h[i] = float.NaN;   // ilha pequena: passa a ser chão
             }
         }
