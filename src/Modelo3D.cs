@@ -298,7 +298,7 @@ internal class Modelo3D
         out Vector3[] todosV, out int[] todosT)
     {
         todosV = null; todosT = null;
-        LeitorMalha.Ler(d, nome, guardarTudo, out var vert, out var normais, out var uvs, out var subs, out var tris, out int triangulos);
+        LeitorMalha.Ler(d, nome, guardarTudo, out var vert, out var normais, out var uvs, out var subs, out var tris, out _);
         int ultimo = 0; foreach (var s in subs.Keys) ultimo = Math.Max(ultimo, s);
         // 32-bit indices let a mesh have more than 65535 vertices.
         var m = new Mesh { name = "3DTrophy_" + nome, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
@@ -317,7 +317,6 @@ internal class Modelo3D
         m.UploadMeshData(true);
         // Keeps Unity's cleanup of unused assets from unloading the mesh; Descarregar destroys it.
         m.hideFlags = HideFlags.DontUnloadUnusedAsset;
-        _ = triangulos;
         return m;
     }
 

@@ -462,7 +462,6 @@ public class Vigia : MonoBehaviour
 
         // Props vizinhos do podio que ficam de fora da cerimonia.
         var pai = podio.transform.parent;
-        int props = 0;
         if (pai != null)
         {
             for (int i = 0; i < pai.childCount; i++)
@@ -476,7 +475,7 @@ public class Vigia : MonoBehaviour
                 }
                 if (!prop) continue;
                 foreach (var r in irmao.GetComponentsInChildren<Renderer>(true))
-                    if (r.enabled) { r.enabled = false; troca.Props.Add(r); props++; }
+                    if (r.enabled) { r.enabled = false; troca.Props.Add(r); }
             }
         }
 
@@ -603,10 +602,10 @@ public class Vigia : MonoBehaviour
         }
 
         float dt = Time.deltaTime;
-        var tcGira = taca.Original.transform.position - Pessoas.TacaAplicado;
-        bool gira = (tcGira - assentoPosAnt).sqrMagnitude > 0.000009f;
-        assentoPosAnt = tcGira;
-        assentoParada = gira ? 0f : assentoParada + dt;
+        var posTaca = taca.Original.transform.position - Pessoas.TacaAplicado;
+        bool mexeu = (posTaca - assentoPosAnt).sqrMagnitude > 0.000009f;
+        assentoPosAnt = posTaca;
+        assentoParada = mexeu ? 0f : assentoParada + dt;
 
         var ts = palco.Nossa.transform;
 
@@ -617,19 +616,19 @@ public class Vigia : MonoBehaviour
             MedirAssento(palco, taca, ts);
         }
 
-        bool gireNoTopo = !gira && !Pessoas.TemCapitao;
+        bool pousada = !mexeu && !Pessoas.TemCapitao;
         if (!assentoAcabou)
         {
             // The weight moves 1/Acaba per second. Example: at 60 fps each step is 0.033, so a
             // full fade takes 30 frames. Once it returns to 0 after the trophy moves,
             // assentoAcabou latches and the measured offset is never used again this ceremony.
-            assentoPeso = Mathf.MoveTowards(assentoPeso, assentoMedido && gireNoTopo ? 1f : 0f, dt / Acaba);
-            if (assentoMedido && assentoPeso == 0 && !gireNoTopo && assentoAlvo != Vector3.zero)
+            assentoPeso = Mathf.MoveTowards(assentoPeso, assentoMedido && pousada ? 1f : 0f, dt / Acaba);
+            if (assentoMedido && assentoPeso == 0 && !pousada && assentoAlvo != Vector3.zero)
                 assentoAcabou = true;
         }
 
         var m3 = palco.Modelo;
-        manualPeso = Mathf.MoveTowards(manualPeso, gireNoTopo && assentoParada > 0.3f ? 1f : 0f, dt / Acaba);
+        manualPeso = Mathf.MoveTowards(manualPeso, pousada && assentoParada > 0.3f ? 1f : 0f, dt / Acaba);
         maoPeso = Mathf.MoveTowards(maoPeso, Pessoas.TemCapitao ? 1f : 0f, dt / Acaba);
         var aj = Vector3.zero;
         // TacaParada and TacaMao are stage-local offsets, turned into world vectors with the
